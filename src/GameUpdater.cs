@@ -16,11 +16,11 @@ using Debug = UnityEngine.Debug;
 
 public class GameUpdater : MonoBehaviour
 {
-    private string baseUrl = "https://game-host.example/";
+    public string baseUrl = "https://game-host.example/";
 
     private string serverVersionUrl = "https://game-host.example/GameFiles/gameversion.txt";
 
-    private string serverGameFiles = "https://game-host.example/GameFiles/";
+    public string serverGameFiles = "https://game-host.example/GameFiles/";
 
     private readonly string gameName = "Kairos_Online";
 
@@ -45,8 +45,8 @@ public class GameUpdater : MonoBehaviour
     bool downloadInProgress = false;
     bool gameReady = false;
 
-    string serverAddress = "game-host.example";
-    int serverPort = 7777;
+    public string serverAddress = "game-host.example";
+    public int serverPort = 7777;
 
     private string localGameFolderPath;
     private string localVersionFile;
@@ -191,6 +191,7 @@ public class GameUpdater : MonoBehaviour
         if (filesToUpdate.Count > 0)
         {
             statusText.text = "Mettre à jour les fichiers de jeu";
+            downloadRequired = true;
             updateButton.gameObject.SetActive(true);
         }
         else
@@ -434,7 +435,7 @@ public class GameUpdater : MonoBehaviour
         SetFolderAccessOffline();
         SetServerOffline();
 
-        string url = "https://game-host.example";
+        string url = baseUrl;
 
         while (true)
         {
