@@ -327,6 +327,12 @@ public class GameUpdater : MonoBehaviour
     IEnumerator StartUpdateCoroutine()
     {
         yield return DownloadFiles(filesToUpdate);
+        if (downloadInProgress)
+        {
+            downloadInProgress = false;
+            updateCoroutine = null;
+            yield break;
+        }
         yield return SetExecutablePermission();
         gameReady = true;
         updateCoroutine = null;
@@ -338,10 +344,10 @@ public class GameUpdater : MonoBehaviour
 
 
 
-        while (!File.Exists(gameExePath))
+        if (!File.Exists(gameExePath))
         {
             statusText.text = "Fichier de jeu non trouvé";
-            yield return null;
+            yield break;
         }
 
         Process process = new Process();
@@ -371,10 +377,10 @@ public class GameUpdater : MonoBehaviour
         MonoBehaviour.print(gameExePath);
 
 
-        while (!File.Exists(gameExePath))
+        if (!File.Exists(gameExePath))
         {
             statusText.text = "Fichier de jeu non trouvé";
-            yield return null;
+            yield break;
         }
 
         Process process = new Process();
@@ -413,7 +419,7 @@ public class GameUpdater : MonoBehaviour
                     break;
 
                 case OS.Windows:
-                    Process.Start(Path.Combine(gameFolderPath + ".app", gameName+".exe"));
+                    Process.Start(Path.Combine(gameFolderPath, gameName+".exe"));
                     break;
 
                 case OS.Linux:
@@ -452,7 +458,7 @@ public class GameUpdater : MonoBehaviour
                     {
                         yield return CheckForUpdates();
 
-                        updatesChecked = true;
+                        updatesChecked = serverManifest != null;
                     }
 
                     yield return CheckServerStatus();
@@ -462,6 +468,7 @@ public class GameUpdater : MonoBehaviour
                 {
                     SetFolderAccessOffline();
                     SetServerOffline();
+                    serverOnline = false;
                 }
             }
 
@@ -507,7 +514,7 @@ public class GameUpdater : MonoBehaviour
         {
             if (ex.Message.Contains("Cannot access a disposed object"))
             {
-                serverOnline = true;
+                serverOnline = false;
             }
             else
             {

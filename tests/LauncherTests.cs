@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
@@ -79,16 +81,18 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void CheckWithoutAManifestForTheOsOffersNoUpdate()
+    public void CheckWithoutAManifestForTheOsOffersNoUpdateUntilTheManifestIsThere()
     {
         Launch();
         Assert.True(Until(() => log.ToString().Contains("Erreur de récupération du manifeste.")));
         Until(() => false, 0.5);
         Assert.False(updater.updateButton.gameObject.activeSelf);
+        Write(Served("Data/level0"), "niveau");
+        Assert.True(Until(() => updater.updateButton.gameObject.activeSelf));
     }
 
     [Fact]
-    public void GameServerShowsOnlineWhileItAnswersAndOfflineOnceStopped()
+    public void GameServerShowsOnlineWhileItAnswersAndOfflineOnceStoppedOrSilent()
     {
         Launch();
         Assert.True(Until(() => updater.serverStatusField.text == "En ligne"));
@@ -96,9 +100,11 @@ public class LauncherTests : IDisposable
 
         GameHost stopped = new GameHost(Path.Combine(root, "host"));
         stopped.Dispose();
+        using UdpClient silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         Player.Reset();
         Launch(stopped.udpPort);
-        Until(() => false, 3);
+        GameUpdater toSilent = LauncherScene.Create(host.baseUrl, "127.0.0.1", ((IPEndPoint)silent.Client.LocalEndPoint).Port);
+        Assert.False(Until(() => updater.serverStatusField.text == "En ligne" || toSilent.serverStatusField.text == "En ligne", 9));
         Assert.Equal(("Hors ligne", Color.red), (updater.serverStatusField.text, updater.serverStatusField.color));
     }
 
@@ -117,15 +123,22 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void UpdateStopsAtAFileThatTheHostLacks()
+    public void UpdateStopsAtAFileThatTheHostLacksAndCanBeRunAgain()
     {
         Write(Served("Data/level0"), "niveau");
         Launch();
         Assert.True(Until(() => updater.updateButton.gameObject.activeSelf));
         File.Delete(Served("Data/level0"));
         updater.StartUpdate();
-        Assert.True(Until(() => log.ToString().Contains("Erreur téléchargement : level0")));
+        Assert.True(Until(() => updater.updateButton.gameObject.activeSelf));
+        Assert.Equal("Erreur téléchargement : level0", updater.statusText.text);
+        Assert.False(updater.launchButton.gameObject.activeSelf);
         Assert.False(File.Exists(Local("Data/level0")));
+
+        Write(Served("Data/level0"), "niveau");
+        updater.StartUpdate();
+        Assert.True(Until(() => updater.launchButton.gameObject.activeSelf));
+        Assert.Equal("niveau", File.ReadAllText(Local("Data/level0")));
     }
 
     [Fact]
@@ -136,6 +149,7 @@ public class LauncherTests : IDisposable
         Assert.True(Until(() => updater.updateButton.gameObject.activeSelf));
         host.Dispose();
         Assert.True(Until(() => updater.folderStatusField.text == "Hors ligne"));
+        Assert.Equal("Hors ligne", updater.serverStatusField.text);
         Assert.False(updater.updateButton.gameObject.activeSelf);
         host = new GameHost(Path.Combine(root, "host"), new Uri(host.baseUrl).Port, host.udpPort);
         Assert.True(Until(() => updater.updateButton.gameObject.activeSelf));
