@@ -115,7 +115,7 @@ public class GameUpdater : MonoBehaviour
 
             while (!persistentDataPathToWork.EndsWith(companyName))
             {
-                MonoBehaviour.print(persistentDataPathToWork);
+                print(persistentDataPathToWork);
                 persistentDataPathToWork = Directory.GetParent(persistentDataPathToWork).FullName;
             }
         }
@@ -219,7 +219,7 @@ public class GameUpdater : MonoBehaviour
         statusText.text = "Configuration des autorisations terminée";
     }
 
-    public IEnumerator GenerateLocalManifestCoroutine(System.Action<Dictionary<string, string>> onComplete)
+    public IEnumerator GenerateLocalManifestCoroutine(Action<Dictionary<string, string>> onComplete)
     {
          gameFilePath = Path.Combine(localGameFolderPath, "GameFiles/");
         Debug.Log(gameFilePath);
@@ -362,11 +362,11 @@ public class GameUpdater : MonoBehaviour
 
         if (process.ExitCode == 0)
         {
-            UnityEngine.Debug.Log("Permissions Linux définies avec succès !");
+            Debug.Log("Permissions Linux définies avec succès !");
         }
         else
         {
-            UnityEngine.Debug.LogError("Erreur permissions Linux : " + process.StandardError.ReadToEnd());
+            Debug.LogError("Erreur permissions Linux : " + process.StandardError.ReadToEnd());
         }
     }
     IEnumerator SetExecutablePermissionOnMacOS()
@@ -374,7 +374,7 @@ public class GameUpdater : MonoBehaviour
         string gameFolderPath = Path.Combine(gameFilePath, "Kairos_Online_MacOS.app");
         string gameExePath = Path.Combine(gameFolderPath, "Contents/MacOS/Kairos_Online");
 
-        MonoBehaviour.print(gameExePath);
+        print(gameExePath);
 
 
         if (!File.Exists(gameExePath))
@@ -395,11 +395,11 @@ public class GameUpdater : MonoBehaviour
 
         if (process.ExitCode == 0)
         {
-            UnityEngine.Debug.Log("Permissions définies avec succès !");
+            Debug.Log("Permissions définies avec succès !");
         }
         else
         {
-            UnityEngine.Debug.LogError("Erreur lors de la modification des permissions : " + process.StandardError.ReadToEnd());
+            Debug.LogError("Erreur lors de la modification des permissions : " + process.StandardError.ReadToEnd());
         }
     }
 
@@ -427,11 +427,11 @@ public class GameUpdater : MonoBehaviour
                     break;
             }
 
-            UnityEngine.Application.Quit();
+            Application.Quit();
         }
         catch (Exception ex)
         {
-            UnityEngine.Debug.LogError("Erreur lors du lancement du jeu : " + ex.Message);
+            Debug.LogError("Erreur lors du lancement du jeu : " + ex.Message);
             statusText.text = "Erreur : " + ex.Message;
         }
     }
@@ -490,7 +490,7 @@ public class GameUpdater : MonoBehaviour
         udpClient = new UdpClient();
         udpClient.Connect(serverAddress, serverPort);
 
-        byte[] sendBytes = System.Text.Encoding.ASCII.GetBytes("ping");
+        byte[] sendBytes = Encoding.ASCII.GetBytes("ping");
         udpClient.Send(sendBytes, sendBytes.Length);
 
         remoteEndPoint = new IPEndPoint(IPAddress.Any, serverPort);
@@ -506,7 +506,7 @@ public class GameUpdater : MonoBehaviour
         try
         {
             byte[] receivedData = ((UdpClient)result.AsyncState).EndReceive(result, ref remoteEndPoint);
-            string message = System.Text.Encoding.ASCII.GetString(receivedData);
+            string message = Encoding.ASCII.GetString(receivedData);
 
             serverOnline = true;
         }
