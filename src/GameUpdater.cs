@@ -441,11 +441,9 @@ public class GameUpdater : MonoBehaviour
         SetFolderAccessOffline();
         SetServerOffline();
 
-        string url = baseUrl;
-
         while (true)
         {
-            using (UnityWebRequest request = UnityWebRequest.Get(url))
+            using (UnityWebRequest request = UnityWebRequest.Get(baseUrl))
             {
                 yield return request.SendWebRequest();
 
@@ -494,7 +492,7 @@ public class GameUpdater : MonoBehaviour
         udpClient.Send(sendBytes, sendBytes.Length);
 
         remoteEndPoint = new IPEndPoint(IPAddress.Any, serverPort);
-        udpClient.BeginReceive(new AsyncCallback(OnReceive), udpClient);
+        udpClient.BeginReceive(OnReceive, udpClient);
 
         yield return new WaitForSeconds(2f);
 
@@ -505,8 +503,7 @@ public class GameUpdater : MonoBehaviour
     {
         try
         {
-            byte[] receivedData = ((UdpClient)result.AsyncState).EndReceive(result, ref remoteEndPoint);
-            string message = Encoding.ASCII.GetString(receivedData);
+            ((UdpClient)result.AsyncState).EndReceive(result, ref remoteEndPoint);
 
             serverOnline = true;
         }
