@@ -507,16 +507,9 @@ public class GameUpdater : MonoBehaviour
 
             serverOnline = true;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            if (ex.Message.Contains("Cannot access a disposed object"))
-            {
-                serverOnline = false;
-            }
-            else
-            {
-                serverOnline = false;
-            }
+            serverOnline = false;
 
 
         }
